@@ -47,7 +47,7 @@ public class VisionLightingServiceTests : ILogEventSink
             : e.MessageTemplate.Text.Contains("open") ? "open" : "closed")
         .ToList();
 
-    List<string> Errors() => events.Where(e => e.Level == LogEventLevel.Error).Select(e => e.RenderMessage()).ToList();
+    IEnumerable<LogEvent> Errors() => events.Where(e => e.Level == LogEventLevel.Error);
 
     void WaitForSteps(params string[] expected)
         => Assert.True(SpinWait.SpinUntil(() => Steps().SequenceEqual(expected), TimeSpan.FromSeconds(20)),
@@ -117,7 +117,7 @@ public class VisionLightingServiceTests : ILogEventSink
 
         service.ApplyLightingScene(com3, SceneOf((1, "10"), (8, "80"), (9, "90")));
         Assert.Equal(new[] { "open", "off", "off", "1=10" }, Steps());
-        Assert.Equal(new[] { "1", "2" }, events.Where(e => e.Level == LogEventLevel.Error).Select(e => Value(e, "Count")));
+        Assert.Equal(new[] { "1", "2" }, Errors().Select(e => Value(e, "Count")));
     }
 
     [Fact]
@@ -130,7 +130,7 @@ public class VisionLightingServiceTests : ILogEventSink
         service.ApplyLightingScene(com3 with { Conn = "COM9" }, SceneOf((1, "10")));
 
         Assert.Equal(new[] { "open", "1=10", "off" }, Steps());
-        Assert.Contains("COM9", Assert.Single(Errors()));
+        Assert.Contains("COM9", Assert.Single(Errors()).RenderMessage());
     }
 
     [Fact]
