@@ -101,7 +101,7 @@ internal record LightingSceneApplier
         if (!LastPatternSetFullyApplied)
         {
             // The count is requested minus applied: for example, 5 sent and 3 applied logs 2.
-            Log.Error("{Count} lighting devices not properly set: Assigned address(es) is/are not active.", patternsToApply.Count() - appliedPatternSet.Count());
+            Log.Error("{Count} lighting devices not properly set: Assigned address(es) is/are not active.", patternsToApply.Count() - (appliedPatternSet?.Count() ?? 0));
             if (appliedPatternSet == null || !appliedPatternSet.Any())
                 SetOffState();
         }

@@ -29,6 +29,7 @@ public class VisionLightingService : IVisionLightingService
     /// Holds all connected / disconnected lighting devices, organized in this case on a list.
     /// 
     /// A unique ID such as the IP, IP:Port or USB can be used as the ID to be able to call for Turn On or Apply Scene.
+    /// The worker looks devices up while callers register and deregister them, so every use of the list locks it.
     /// </summary>
     private List<LightingSceneApplier> LightingSceneAppliers { get; }
     public int Count => LightingSceneAppliers.Count;
@@ -59,39 +60,26 @@ public class VisionLightingService : IVisionLightingService
         bool IsDeviceAlreadyRegistered()
             => LightingSceneAppliers.Any(s => s.HasSameConnection(lightingController.Conn));
 
-        if (IsDeviceAlreadyRegistered())
-            return;
+        lock (LightingSceneAppliers) {
+            if (IsDeviceAlreadyRegistered())
+                return;
 
-        var lightingDevice = LightingDeviceFactory.CreateLightingDevice(lightingController);
-        var sceneApplier = new LightingSceneApplier(lightingDevice);
-        LightingSceneAppliers.Add(sceneApplier);
+            var lightingDevice = LightingDeviceFactory.CreateLightingDevice(lightingController);
+            var sceneApplier = new LightingSceneApplier(lightingDevice);
+            LightingSceneAppliers.Add(sceneApplier);
 
-        // A connect failure here propagates, but the applier is already added, so the device stays
-        // registered.
-        if (openDevice) lightingDevice.Connect();
+            // A connect failure here propagates, but the applier is already added, so the device stays
+            // registered.
+            if (openDevice) lightingDevice.Connect();
+        }
     }
 
     public void DeregisterDevice(IVisionLightingDeviceDefinition controllerDefinition)
     {
-        bool deviceFound = TryGetRegisteredLightingDeviceData(controllerDefinition, out var lightingDevice, attemptToConnect: false);
-        if (!deviceFound) return;
+        lock (LightingSceneAppliers) {
+            bool deviceFound = TryGetRegisteredLightingDeviceData(controllerDefinition, out var lightingDevice, attemptToConnect: false);
+            if (!deviceFound) return;
 
-        if (lightingDevice.IsConnected) {
-            try {
-                lightingDevice.KillIfConnected();
-            }
-            catch (Exception e) {
-                Log.Error(e, "An error occurred while killing device with connection '{Conn}'.", lightingDevice.Conn);
-            }
-        }
-        // Removal happens even when killing the device threw, so a failed kill never leaves a
-        // stale entry.
-        LightingSceneAppliers.Remove(lightingDevice);
-    }
-
-    public void DeregisterAllDevices()
-    {
-        foreach (var lightingDevice in LightingSceneAppliers) {
             if (lightingDevice.IsConnected) {
                 try {
                     lightingDevice.KillIfConnected();
@@ -100,11 +88,30 @@ public class VisionLightingService : IVisionLightingService
                     Log.Error(e, "An error occurred while killing device with connection '{Conn}'.", lightingDevice.Conn);
                 }
             }
+            // Removal happens even when killing the device threw, so a failed kill never leaves a
+            // stale entry.
+            LightingSceneAppliers.Remove(lightingDevice);
         }
+    }
 
-        // Kill errors are logged per device and never stop the loop, so every device is tried
-        // before the list is cleared.
-        LightingSceneAppliers.Clear();
+    public void DeregisterAllDevices()
+    {
+        lock (LightingSceneAppliers) {
+            foreach (var lightingDevice in LightingSceneAppliers) {
+                if (lightingDevice.IsConnected) {
+                    try {
+                        lightingDevice.KillIfConnected();
+                    }
+                    catch (Exception e) {
+                        Log.Error(e, "An error occurred while killing device with connection '{Conn}'.", lightingDevice.Conn);
+                    }
+                }
+            }
+
+            // Kill errors are logged per device and never stop the loop, so every device is tried
+            // before the list is cleared.
+            LightingSceneAppliers.Clear();
+        }
     }
 
     public void TurnOffLightingDevice(IVisionLightingDeviceDefinition controllerDefinition)
@@ -204,25 +211,27 @@ public class VisionLightingService : IVisionLightingService
         string connection = controllerDefinition.Conn;
         lighting = null; // desde o início
 
-        var lightingAp = LightingSceneAppliers.Find(s => s.HasSameConnection(connection));
-        if (lightingAp == null) {
-            return false;
-        }
-
-        lighting = lightingAp; // já não nulo aqui
-
-        // Connection is only attempted when the device reports disconnected; deregistration passes
-        // false to avoid connecting a device it is about to drop.
-        if (!lighting.IsConnected && attemptToConnect) {
-            try {
-                lighting.ConnectIfMissing();
-            }
-            catch (Exception e) {
-                Log.Error(e, "Could not connect with lighting device with connection string '{Conn}'.", connection);
+        lock (LightingSceneAppliers) {
+            var lightingAp = LightingSceneAppliers.Find(s => s.HasSameConnection(connection));
+            if (lightingAp == null) {
                 return false;
             }
-        }
 
-        return true;
+            lighting = lightingAp; // já não nulo aqui
+
+            // Connection is only attempted when the device reports disconnected; deregistration passes
+            // false to avoid connecting a device it is about to drop.
+            if (!lighting.IsConnected && attemptToConnect) {
+                try {
+                    lighting.ConnectIfMissing();
+                }
+                catch (Exception e) {
+                    Log.Error(e, "Could not connect with lighting device with connection string '{Conn}'.", connection);
+                    return false;
+                }
+            }
+
+            return true;
+        }
     }
 }

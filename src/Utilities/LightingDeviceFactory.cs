@@ -20,7 +20,7 @@ public static class LightingDeviceFactory
         var type = lightingController.Type;
 
         // Trimmed before the empty check so a whitespace-only connection string is rejected too.
-        conn = conn.Trim();
+        conn = conn?.Trim();
 
         if (string.IsNullOrEmpty(conn)) {
             throw new InvalidOperationException($"Empty connection string for Lamp: {name}({conn}).");
