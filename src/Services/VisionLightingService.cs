@@ -29,7 +29,7 @@ public class VisionLightingService : IVisionLightingService
     /// Holds all connected / disconnected lighting devices, organized in this case on a list.
     /// 
     /// A unique ID such as the IP, IP:Port or USB can be used as the ID to be able to call for Turn On or Apply Scene.
-    /// The worker looks devices up while callers register and deregister them, so every use of the list locks it.
+    /// The worker looks devices up while callers register and deregister them, so every lookup and change of the list locks it.
     /// </summary>
     private List<LightingSceneApplier> LightingSceneAppliers { get; }
     public int Count => LightingSceneAppliers.Count;
