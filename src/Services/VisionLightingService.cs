@@ -200,7 +200,7 @@ public class VisionLightingService : IVisionLightingService
     }
 
     private bool TryGetRegisteredLightingDeviceData(IVisionLightingDeviceDefinition controllerDefinition,
-        out LightingSceneApplier? lighting, // aceita nulo no out
+        out LightingSceneApplier? lighting,
         bool attemptToConnect = true)
     {
         if (controllerDefinition == null) throw new ArgumentNullException(nameof(controllerDefinition));
@@ -209,15 +209,12 @@ public class VisionLightingService : IVisionLightingService
         if (string.IsNullOrWhiteSpace(controllerDefinition.Conn)) throw new ArgumentException($"'{nameof(controllerDefinition.Conn)}' cannot be null or whitespace.", nameof(controllerDefinition));
 
         string connection = controllerDefinition.Conn;
-        lighting = null; // desde o início
 
         lock (LightingSceneAppliers) {
-            var lightingAp = LightingSceneAppliers.Find(s => s.HasSameConnection(connection));
-            if (lightingAp == null) {
+            lighting = LightingSceneAppliers.Find(s => s.HasSameConnection(connection));
+            if (lighting == null) {
                 return false;
             }
-
-            lighting = lightingAp; // já não nulo aqui
 
             // Connection is only attempted when the device reports disconnected; deregistration passes
             // false to avoid connecting a device it is about to drop.
